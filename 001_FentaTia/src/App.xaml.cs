@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace FentaTia
+{
+    public partial class App : Application
+    {
+    }
+}

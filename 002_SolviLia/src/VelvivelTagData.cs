@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+
+namespace SolviLia
+{
+
+    /// <summary>
+    /// Frame carrying a status byte at 4 and parameter bytes from 5, holding a list of tags.
+    /// </summary>
+    internal class VelvivelTagData : VelvivelData
+    {
+
+        private int parameterLength;
+
+        public VelvivelTagData(byte[] rawData)
+            : base(rawData)
+        {
+            // A zero status frame has one more fixed byte than a nonzero one, so its parameter is
+            // one byte shorter. Example: 20 bytes gives 12 with status 0 and 13 otherwise.
+            if (this.StatusCode == 0)
+            {
+                this.parameterLength = rawData.Length - 8;
+            }
+            else
+            {
+                this.parameterLength = rawData.Length - 7;
+            }
+
+            if (this.parameterLength < 0)
+            {
+                throw new VelvivelDataFormatException("This Data is too short.");
+            }
+        }
+
+        /// <summary>
+        /// Response Status Code
+        /// </summary>
+        public virtual Byte	StatusCode
+        {
+			get
+			{
+				return GetValue(4,1)[0];
+			}
+			set
+			{
+				ReplaceValue(4,1,new Byte[]{ value });
+			}
+        }
+
+        /// <summary>
+        /// Command Parameter
+        /// </summary>
+        public virtual Byte[]	Parameter
+        {
+			get
+			{
+				return GetValue(5,this.parameterLength);
+			}
+			set
+			{
+				ReplaceValue(5, this.parameterLength, value);
+                // The stored length follows the new value so later reads and CalcFrameLength use
+                // it.
+                this.parameterLength = value.Length;
+			}
+		}
+
+        public byte[] getTag(int index)
+        {
+            List<byte[]> tags = this.getTagList();
+
+            if (tags.Count <= index)
+            {
+                // Returns null instead of throwing when the index is past the last tag.
+                return null;
+            }
+            return tags[index];
+        }
+
+        /// <summary>
+        /// Tagのリストを取得する。
+        /// </summary>
+        /// <returns></returns>
+        public List<Byte[]> getTagList()
+        {
+            // Each tag is a two-byte big-endian length followed by that many bytes; an empty
+            // parameter yields an empty list.
+            var working = new List<Byte>(this.Parameter);
+            var ret = new List<Byte[]>();
+            while (working.Count > 0)
+            {
+                // GetRange throws ArgumentException when fewer than 2 bytes remain, before the
+                // length check runs.
+                Byte[] tmp = working.GetRange(0, 2).ToArray();
+                if (tmp.Length < 2)
+                {
+                    throw new VelvivelDataFormatException();
+                }
+                if(BitConverter.IsLittleEndian)
+                {
+                    Array.Reverse(tmp);
+                }
+
+                UInt16 length = BitConverter.ToUInt16( tmp, 0);
+                List<Byte> data = working.GetRange(2, length);
+
+                if (data.Count < length)
+                {
+                    throw new VelvivelDataFormatException();
+                }
+
+                ret.Add(data.ToArray());
+                // Removes the prefix and body together. Example: 00 03 AA BB CC removes 5 bytes.
+                working.RemoveRange(0, 2+length);
+            }
+
+            return ret;
+        }
+
+
+        public override void CalcFrameLength()
+        {
+            // Uses 7 fixed bytes for every status, so a zero status frame gets a length one less
+            // than its byte count.
+            Byte[] byteValue = System.BitConverter.GetBytes((UInt16)(7 + this.parameterLength));
+            if (BitConverter.IsLittleEndian)
+            {
+                Array.Reverse(byteValue);
+            }
+            this.FrameLength = byteValue;
+        }
+    }
+
+
+}
