@@ -34,7 +34,7 @@ namespace FentaTia
                 {
                     case BehaviorReadAreas.UID:
                         return Properties.Resources.BehaviorAreaUID;
-                    case BehaviorReadAreas.DATA:
+                    case BehaviorReadAreas.UserData:
                         return Properties.Resources.BehaviorAreaDATA;
                     default:
                         return this.NullText;

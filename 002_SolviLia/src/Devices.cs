@@ -8,6 +8,7 @@ namespace SolviLia
     [Flags]
     public enum Devices : byte
     {
+        Nothing = 0x00,
         /// <summary>
         /// Flags, so Vibrator | LED (0x03) names both devices.
         /// </summary>
