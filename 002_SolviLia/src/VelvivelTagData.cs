@@ -17,16 +17,9 @@ namespace SolviLia
         public VelvivelTagData(byte[] rawData)
             : base(rawData)
         {
-            // A zero status frame has one more fixed byte than a nonzero one, so its parameter is
-            // one byte shorter. Example: 20 bytes gives 12 with status 0 and 13 otherwise.
-            if (this.StatusCode == 0)
-            {
-                this.parameterLength = rawData.Length - 8;
-            }
-            else
-            {
-                this.parameterLength = rawData.Length - 7;
-            }
+            // The frame has 7 fixed bytes whatever the status (SOF, two length bytes, command,
+            // status, two trailing bytes). Example: 20 bytes gives a 13-byte parameter.
+            this.parameterLength = rawData.Length - 7;
 
             if (this.parameterLength < 0)
             {
@@ -122,8 +115,7 @@ namespace SolviLia
 
         public override void CalcFrameLength()
         {
-            // Uses 7 fixed bytes for every status, so a zero status frame gets a length one less
-            // than its byte count.
+            // Uses the same 7 fixed bytes as the constructor, for every status.
             Byte[] byteValue = System.BitConverter.GetBytes((UInt16)(7 + this.parameterLength));
             if (BitConverter.IsLittleEndian)
             {
