@@ -59,8 +59,7 @@ public sealed class Device : IDisposable
         var devicePort = port + "-device";
         links = new[] { port, devicePort };
         Array.ForEach(links, File.Delete);
-        socat = Process.Start(new ProcessStartInfo("socat",
-            $"pty,rawer,link={port} pty,rawer,link={devicePort}") { RedirectStandardError = true });
+        socat = Process.Start("socat", $"pty,rawer,link={port} pty,rawer,link={devicePort}");
         for (int i = 0; i < 100 && !(File.Exists(port) && File.Exists(devicePort)); i++)
         {
             Thread.Sleep(50);

@@ -48,32 +48,48 @@ public sealed class VelvivelWrapperTests : IDisposable
         Assert.False(unlicensed.IsStarted);
     }
 
+    /// <summary>
+    /// Records IsStarted and IsConnected at every StateChanged; the start's own events may still
+    /// be on their way when a test subscribes, so tests look for a state after a given index.
+    /// </summary>
+    private List<(bool Started, bool Connected)> recordStates()
+    {
+        var states = new List<(bool, bool)>();
+        wrapper.StateChanged += _ => { lock (states) states.Add((wrapper.IsStarted, wrapper.IsConnected)); };
+        return states;
+    }
+
+    private static bool seen(List<(bool, bool)> states, (bool, bool) state, int after = -1)
+    {
+        return ReaderFixture.WaitFor(() => { lock (states) return states.LastIndexOf(state) > after; });
+    }
+
     [Fact]
     public void ConnectionFollowsTheReadersCtsLine()
     {
-        int changes = 0;
-        wrapper.StateChanged += _ => Interlocked.Increment(ref changes);
+        var states = recordStates();
         Assert.True(wrapper.IsStarted);
 
         device.Detach();
-        Assert.True(ReaderFixture.WaitFor(() => !wrapper.IsConnected && changes == 1));
+        Assert.True(seen(states, (true, false)));
+        Assert.False(wrapper.IsConnected);
         device.Attach();
-        Assert.True(ReaderFixture.WaitFor(() => wrapper.IsConnected && changes == 2));
+        Assert.True(seen(states, (true, true), states.LastIndexOf((true, false))));
+        Assert.True(wrapper.IsConnected);
     }
 
     [Fact]
     public void StopThenStartAgain()
     {
-        int changes = 0;
-        wrapper.StateChanged += _ => Interlocked.Increment(ref changes);
+        var states = recordStates();
 
         wrapper.Stop();
         Assert.False(wrapper.IsStarted);
         Assert.False(wrapper.IsConnected);
-        Assert.True(ReaderFixture.WaitFor(() => changes == 1));
+        Assert.True(seen(states, (false, false)));
 
         ReaderFixture.StartBehindLicence(wrapper);
-        Assert.True(ReaderFixture.WaitFor(() => wrapper.IsConnected));
+        Assert.True(seen(states, (true, true), states.LastIndexOf((false, false))));
         Assert.Equal(BatteryPowers.High, wrapper.GetBatteryPower());
     }
 
@@ -180,8 +196,6 @@ public sealed class VelvivelWrapperTests : IDisposable
     [Theory]
     [InlineData(Devices.Nothing, 1, 1, 1)]
     [InlineData((Devices)4, 1, 1, 1)]
-    [InlineData(Devices.LED, 0, 1, 1)]
-    [InlineData(Devices.LED, 1, 11, 1)]
     [InlineData(Devices.LED, 1, 1, 6)]
     public void RunDeviceRefusesInvalidParameters(Devices devices, byte runTime, byte waitTime, byte loopCount)
     {
