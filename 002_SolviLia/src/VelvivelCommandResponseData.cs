@@ -209,11 +209,11 @@ namespace SolviLia
 
             if (ResponseData != null)
             {
-                // Response data is read as key/value byte pairs; an odd length makes i + 1 run
-                // past the end, and a repeated key makes Add throw.
-                for (int i = 0; i < responseDataLength; i += 2)
+                // Response data is read as key/value byte pairs; a lone last byte is left out, and
+                // a repeated key keeps its last value.
+                for (int i = 0; i + 1 < responseDataLength; i += 2)
                 {
-                    optIDs.Add(ResponseData[i], ResponseData[i + 1]);
+                    optIDs[ResponseData[i]] = ResponseData[i + 1];
                 }
             }
 

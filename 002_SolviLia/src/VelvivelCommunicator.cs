@@ -88,8 +88,12 @@ namespace SolviLia
                                 Byte[] lengthBytes = new Byte[2];
                                 int ret = serialPort.Read(lengthBytes, 0, 2);
 
-                                // Gives up on this event if the length bytes have not arrived; the
-                                // SOF already read is lost.
+                                // Read returns as soon as one byte is there, so a second length byte
+                                // still on its way is waited for.
+                                if (ret == 1)
+                                {
+                                    ret += serialPort.Read(lengthBytes, 1, 1);
+                                }
                                 if (ret < 2)
                                 {
                                     return;

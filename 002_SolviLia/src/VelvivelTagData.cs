@@ -84,9 +84,9 @@ namespace SolviLia
             var ret = new List<Byte[]>();
             while (working.Count > 0)
             {
-                // GetRange throws ArgumentException when fewer than 2 bytes remain, before the
-                // length check runs.
-                Byte[] tmp = working.GetRange(0, 2).ToArray();
+                // Takes only the bytes that remain, so a short prefix or body reaches the format
+                // checks below.
+                Byte[] tmp = working.GetRange(0, Math.Min(2, working.Count)).ToArray();
                 if (tmp.Length < 2)
                 {
                     throw new VelvivelDataFormatException();
@@ -97,7 +97,7 @@ namespace SolviLia
                 }
 
                 UInt16 length = BitConverter.ToUInt16( tmp, 0);
-                List<Byte> data = working.GetRange(2, length);
+                List<Byte> data = working.GetRange(2, Math.Min(length, working.Count - 2));
 
                 if (data.Count < length)
                 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -245,8 +246,8 @@ namespace SolviLia
 		#region 便利メソッド
 
 		private object commandLock = new object ();
-		private Dictionary<responseKey, object> responseLockHash = new Dictionary<responseKey, object> ();
-		private Dictionary<responseKey, VelvivelCommandResponseData> responseDataHash = new Dictionary<responseKey, VelvivelCommandResponseData> ();
+		private ConcurrentDictionary<responseKey, object> responseLockHash = new ConcurrentDictionary<responseKey, object> ();
+		private ConcurrentDictionary<responseKey, VelvivelCommandResponseData> responseDataHash = new ConcurrentDictionary<responseKey, VelvivelCommandResponseData> ();
 
 		/// <summary>
 		/// Sends one request and blocks until the reply with the same command code and sequence
@@ -270,9 +271,7 @@ namespace SolviLia
 				// command code.
 				req.Sequence = this.sequence++;
 				key = new responseKey (req);
-				if (!responseLockHash.ContainsKey (key))
-					responseLockHash [key] = new object ();
-				var responseLock = responseLockHash [key];
+				var responseLock = responseLockHash.GetOrAdd (key, k => new object ());
 				lock (responseLock) {
 					// The slot is cleared before sending so that a reply left over from an earlier
 					// use of the same key is not taken as this one.
@@ -441,7 +440,7 @@ namespace SolviLia
 		VelvivelCommunicationEventHandler eventConnected;
 		VelvivelCommunicationEventHandler eventDisconnected;
 		VelvivelCommunicationDataEventHandler eventDataReceived;
-		private List<byte[]> lastTagData;
+		private List<byte[]> lastTagData = new List<byte[]> ();
 		
 		private bool lastTagIsUID;
 		
@@ -483,8 +482,7 @@ namespace SolviLia
 					// レスポンスを受信した
 					var response = data as VelvivelCommandResponseData;
 					var key = new responseKey (response);
-					if (!responseLockHash.ContainsKey (key))
-						responseLockHash [key] = new object ();
+					responseLockHash.GetOrAdd (key, k => new object ());
 					// The reply is stored and waiters are pulsed under the same per-key lock the
 					// sender waits on.
 					lock (responseLockHash [key]) {

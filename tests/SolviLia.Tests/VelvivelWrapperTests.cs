@@ -10,6 +10,7 @@ public sealed class VelvivelWrapperTests : IDisposable
     private readonly Device device;
     private readonly VelvivelWrapper wrapper;
     private readonly List<Request> requests = new();
+    private Action<Request> answer;
 
     public VelvivelWrapperTests(ReaderFixture fixture)
     {
@@ -22,6 +23,7 @@ public sealed class VelvivelWrapperTests : IDisposable
     public void Dispose()
     {
         device.RequestReceived -= record;
+        device.RequestReceived -= answer;
         wrapper.Stop();
         device.Attach();
     }
@@ -108,6 +110,40 @@ public sealed class VelvivelWrapperTests : IDisposable
         Assert.Equal(new byte[] { 0x10, 20, 0x11, 0x02, 0x20, 0 }, requests.Last(r => r.Command == 0x20).Parameters);
     }
 
+    /// <summary>
+    /// Pulls the stand-in out and answers the next request for command with a reply made here
+    /// (SOF, length, command, sequence, status 0, data, two trailing bytes), written in two
+    /// pieces split at splitAt, 200 ms apart.
+    /// </summary>
+    private void answerWith(byte command, byte[] data, int splitAt)
+    {
+        device.Detach();
+        answer = request =>
+        {
+            if (request.Command == command)
+            {
+                var frame = new byte[] { 0x01, 0x00, (byte)(8 + data.Length), command, request.Sequence, 0x00 }.Concat(data).Concat(new byte[2]).ToArray();
+                device.WriteRaw(frame[..splitAt]);
+                Thread.Sleep(200);
+                device.WriteRaw(frame[splitAt..]);
+            }
+        };
+        device.RequestReceived += answer;
+    }
+
+    [Fact]
+    public void GetBehaviorTakesARepeatedKeyAndALoneLastByte()
+    {
+        // ReadInterval 7 then 9, ReadArea UserData, and a ReadIndex key with no value.
+        answerWith(0x21, new byte[] { 0x10, 7, 0x11, 0x02, 0x10, 9, 0x12 }, 0);
+
+        var behavior = wrapper.GetBehavior();
+
+        Assert.Equal((byte)9, behavior.ReadInterval);
+        Assert.Equal(BehaviorReadAreas.UserData, behavior.ReadArea);
+        Assert.Null(behavior.ReadIndex);
+    }
+
     [Fact]
     public void InitBehaviorRestoresTheFactorySettings()
     {
@@ -172,6 +208,14 @@ public sealed class VelvivelWrapperTests : IDisposable
     }
 
     [Fact]
+    public void ReplySplitAfterItsFirstLengthByteIsRead()
+    {
+        answerWith(0x25, new byte[] { 0x02 }, 2);
+
+        Assert.Equal(BatteryPowers.Low, wrapper.GetBatteryPower());
+    }
+
+    [Fact]
     public void SetProtocolAndTheReadersRefusal()
     {
         wrapper.SetProtocol(Protocols.ISO15693);
@@ -217,6 +261,7 @@ public sealed class VelvivelWrapperTests : IDisposable
     [Fact]
     public async Task UidReadRaisesTagDataRecieved()
     {
+        Assert.Empty(wrapper.LastTagData);
         wrapper.InitBehavior();
         wrapper.EnableRF();
         var changed = new List<string>();
