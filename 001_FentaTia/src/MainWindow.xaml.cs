@@ -250,7 +250,11 @@ namespace FentaTia {
 				behaviorAdapter.Behavior = new Behavior();
 				hardwareInfoAdapter.clear();
 				// A BackgroundWorker throws if RunWorkerAsync is called while it is busy, so each
-				// worker is only started when idle.
+				// worker is only started when idle. A worker still cancelled by a disconnect a moment
+				// ago is waited for first, so that it is started again.
+				while ((bgwBattery.IsBusy && bgwBattery.CancellationPending) || (bgwHardware.IsBusy && bgwHardware.CancellationPending)) {
+					System.Threading.Thread.Sleep(100);
+				}
 				if (!bgwBattery.IsBusy) {
 					bgwBattery.RunWorkerAsync();
 				}
