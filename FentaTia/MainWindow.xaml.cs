@@ -137,11 +137,11 @@ namespace FentaTia {
 			setBattery(null);
 			// Starting with the current time makes the first reading happen immediately; later
 			// readings come hourly.
-			DateTime span = DateTime.Now;
+			DateTime nextTime = DateTime.Now;
 			while (!worker.CancellationPending) {
-				if (span <= DateTime.Now) {
+				if (nextTime <= DateTime.Now) {
 					// 次の取得予定時間は一時間後
-					span = DateTime.Now.AddHours(1);
+					nextTime = DateTime.Now.AddHours(1);
 					if (velvivel.IsConnected) {
 						BatteryPowers batteryPower;
 						try {
@@ -435,9 +435,9 @@ namespace FentaTia {
 			var msg = new ConfirmMessageBox();
 			msg.Message = text;
 			msg.Owner = this;
-			var ret1 = msg.ShowDialog();
+			var result = msg.ShowDialog();
 
-			return ret1 ?? false;
+			return result ?? false;
 		}
 
 		/// <summary>
@@ -452,17 +452,17 @@ namespace FentaTia {
 			| (checkLED.IsChecked.GetValueOrDefault() ? Devices.LED : 0);
 
 			if (dev != 0) {
-				int runt = (int)comboRunTime.SelectedValue;
-				int waitt = (int)comboWaitTime.SelectedValue;
+				int runTime = (int)comboRunTime.SelectedValue;
+				int waitTime = (int)comboWaitTime.SelectedValue;
 				int loop = (int)comboLoopCount.SelectedValue;
 				runCommand(() => {
 					try {
 						// Times are in 100 ms units. The sleep keeps the progress window open
 						// until the device finishes, e.g. run 2, wait 5, loop 3 gives (2+5)*3*100
 						// = 2100 ms.
-						velvivel.RunDevice(dev,(byte)runt,(byte)waitt,(byte)loop);
+						velvivel.RunDevice(dev,(byte)runTime,(byte)waitTime,(byte)loop);
 						// 終了まで待つ
-						System.Threading.Thread.Sleep((int)((runt + waitt) * loop * 100));
+						System.Threading.Thread.Sleep((runTime + waitTime) * loop * 100);
 					} catch (Exception ex) {
 						showErrorMessageBox(ex.Message);
 					}
@@ -566,9 +566,9 @@ namespace FentaTia {
 		private void buttonExecBehavior_Click(object sender,RoutedEventArgs e) {
 
 			// This is true only when no behaviour input has a binding validation error.
-			var hasError1 = behaviorInputs.All(t => !Validation.GetHasError(t));
+			var isValid = behaviorInputs.All(t => !Validation.GetHasError(t));
 
-			if (!hasError1) {
+			if (!isValid) {
 				showErrorMessageBox("入力項目に誤りがあります。");
 				return;
 			}
@@ -576,8 +576,8 @@ namespace FentaTia {
 				// This checks the adapter's own rules after the per-field checks; a failure shows
 				// its message and sends nothing.
 				behaviorAdapter.Validate();
-			} catch (Exception ex1) {
-				showErrorMessageBox(ex1.Message);
+			} catch (Exception ex) {
+				showErrorMessageBox(ex.Message);
 				return;
 			}
 
@@ -612,8 +612,8 @@ namespace FentaTia {
 					try {
 						velvivel.InitBehavior();
 						showMessageBox(FentaTia.Properties.Resources.InitBehaviorCompleted);
-					} catch (Exception ex1) {
-						showErrorMessageBox(ex1.Message);
+					} catch (Exception ex) {
+						showErrorMessageBox(ex.Message);
 					}
 				});
 			}
