@@ -214,11 +214,9 @@ namespace SolviLia
         {
             get
             {
-                byte? tmp = RawData[Behaviors.ReadArea];
-
                 // The cast does not check that the stored byte is a defined BehaviorReadAreas
                 // member.
-                return (tmp == null) ? null : (BehaviorReadAreas?)tmp;
+                return (BehaviorReadAreas?)RawData[Behaviors.ReadArea];
             }
             set
             {
@@ -234,9 +232,7 @@ namespace SolviLia
         {
             get
             {
-                byte? tmp = RawData[Behaviors.ReadMethod];
-
-                return (tmp == null) ? null : (BehaviorReadMethod?)tmp;
+                return (BehaviorReadMethod?)RawData[Behaviors.ReadMethod];
             }
             set
             {
@@ -252,7 +248,7 @@ namespace SolviLia
         {
             // Resets values to null in place and keeps every key, leaving the dictionary in the
             // same state the parameterless constructor builds.
-            foreach (Behaviors key in (Behaviors[])Enum.GetValues(typeof(Behaviors)))
+            foreach (Behaviors key in Enum.GetValues(typeof(Behaviors)))
             {
                 RawData[key] = null;
             }

@@ -9,10 +9,7 @@ namespace SolviLia
     /// </summary>
     class Crc16Ccitt
     {
-        /// <summary>
-        /// 4129 is 0x1021.
-        /// </summary>
-        const UInt16 poly = 4129;
+        const UInt16 poly = 0x1021;
         UInt16[] table = new UInt16[256];
         UInt16 initialValue = 0;
 
