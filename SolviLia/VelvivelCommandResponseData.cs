@@ -132,13 +132,13 @@ namespace SolviLia
             {
                 // Opt IDs are compared one way only: every pair of this frame must match in other,
                 // but extra pairs in other are ignored.
-                Dictionary<byte, byte> optIDs1 = other.GetOptIDs();
+                Dictionary<byte, byte> otherOptIDs = other.GetOptIDs();
 
                 foreach (var optID in GetOptIDs())
                 {
                     byte tmp;
                     
-                    if (optIDs1.TryGetValue(optID.Key, out tmp))
+                    if (otherOptIDs.TryGetValue(optID.Key, out tmp))
                     {
                         if (optID.Value != tmp)
                         {

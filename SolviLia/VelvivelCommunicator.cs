@@ -77,31 +77,31 @@ namespace SolviLia
                 {
                     while (serialPort.BytesToRead > 0 && serialPort.IsOpen)
                     {
-                        int num = serialPort.ReadByte();
+                        int readByte = serialPort.ReadByte();
 
                         // Bytes before a 0x01 start byte are dropped until the next start byte.
-                        if (num == 0x01 || num == -1)
+                        if (readByte == 0x01 || readByte == -1)
                         {
-                            if (num != -1)
+                            if (readByte != -1)
                             {
-                                Byte sof = (Byte) num;
+                                Byte sof = (Byte) readByte;
                                 Byte[] lengthBytes = new Byte[2];
-                                int ret = serialPort.Read(lengthBytes, 0, 2);
+                                int readCount = serialPort.Read(lengthBytes, 0, 2);
 
                                 // Read returns as soon as one byte is there, so a second length byte
                                 // still on its way is waited for.
-                                if (ret == 1)
+                                if (readCount == 1)
                                 {
-                                    ret += serialPort.Read(lengthBytes, 1, 1);
+                                    readCount += serialPort.Read(lengthBytes, 1, 1);
                                 }
-                                if (ret < 2)
+                                if (readCount < 2)
                                 {
                                     return;
                                 }
 
                                 // Keeps the wire order for the copy into the frame; lengthBytes is
                                 // reversed in place just below.
-                                Byte[] reverseByte = (Byte[])lengthBytes.Clone();
+                                Byte[] wireLengthBytes = (Byte[])lengthBytes.Clone();
 
 
                                 if (BitConverter.IsLittleEndian)
@@ -114,9 +114,9 @@ namespace SolviLia
                                 // The length counts the whole frame, including SOF and the two
                                 // length bytes, so 3 bytes are already filled and byteLength - 3
                                 // remain.
-                                Byte[] ret_data = new Byte[byteLength];
-                                ret_data[0] = sof;
-                                reverseByte.CopyTo(ret_data, 1);
+                                Byte[] frameBytes = new Byte[byteLength];
+                                frameBytes[0] = sof;
+                                wireLengthBytes.CopyTo(frameBytes, 1);
 
                                 // 通信タイミングによってSerialPortから取ってくる文字数が一定じゃない場合があるので
                                 // あらかじめ受け取るべきデータ長から無理やり全部ひろってくる。
@@ -127,7 +127,7 @@ namespace SolviLia
                                 {
                                     // Read may return fewer bytes than asked, so it resumes at the
                                     // next free slot until the frame is full.
-                                    rawlength += serialPort.Read(ret_data, rawlength + 3, byteLength - 3 - rawlength);
+                                    rawlength += serialPort.Read(frameBytes, rawlength + 3, byteLength - 3 - rawlength);
                               
                                     loopCount++;
 
@@ -138,13 +138,13 @@ namespace SolviLia
                                     VelvivelData data;
                                     // Command codes 0x60 and 0x61 carry tag data; every other code
                                     // is treated as a command response.
-                                    if (ret_data[3] == 0x60 || ret_data[3] == 0x61)
+                                    if (frameBytes[3] == 0x60 || frameBytes[3] == 0x61)
                                     {
-                                        data = new VelvivelTagData(ret_data);
+                                        data = new VelvivelTagData(frameBytes);
                                     }
                                     else
                                     {
-                                        data = new VelvivelCommandResponseData(ret_data);
+                                        data = new VelvivelCommandResponseData(frameBytes);
                                     }
                                     causeDataReceived(data);
                                 }

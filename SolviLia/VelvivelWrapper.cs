@@ -411,10 +411,10 @@ namespace SolviLia
 				this.Sequence = sequence;
 			}
 
-			public responseKey (VelvivelCommandData tcd)
+			public responseKey (VelvivelCommandData data)
 			{
-				this.Command = tcd.CommandCode;
-				this.Sequence = tcd.Sequence;
+				this.Command = data.CommandCode;
+				this.Sequence = data.Sequence;
 			}
 		}
 
